@@ -36,16 +36,15 @@ namespace linkbox_tool
 
                 for(var i = 1; i < args.Length; i++)
                 {
-                    // The /kill switch stops other running copies of this tool whose recorded
-                    // arguments contain the same IP, so only one tool talks to that unit. Matching
-                    // is by substring, so an IP that is a prefix of another also matches.
+                    // The /kill switch stops other running copies of this tool that have the same
+                    // IP as an argument of their command line, so only one tool talks to that unit.
                     if (args[i].StartsWith("/kill", StringComparison.InvariantCultureIgnoreCase))
                     {
                         var currentPid = Process.GetCurrentProcess().Id;
                         var pids = Process.GetProcessesByName("linkbox-tool");
                         foreach(var pid in pids)
                         {
-                            if (pid.Id != currentPid && pid.StartInfo != null && pid.StartInfo.Arguments.Contains(ip))
+                            if (pid.Id != currentPid && Array.IndexOf(System.IO.File.ReadAllText("/proc/" + pid.Id + "/cmdline").Split('\0'), ip) > 0)
                             {
                                 // A process may exit or deny access between listing and killing;
                                 // such failures are ignored so the run continues.
@@ -122,9 +121,8 @@ namespace linkbox_tool
                             Thread.Sleep(10000);
                         }
                     }
-                    else if (args[i].StartsWith("set-wifi"))
+                    else if (args[i].StartsWith("set-wifi", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // Unlike the other commands, this match is case-sensitive.
                         set_wifi = true;
                     }
 
