@@ -58,8 +58,9 @@ namespace Lleap.Common.Logger
     }
 
     /// <summary>
-    /// Writes to the configured file through Serilog and to nothing else; the file is shared, so
-    /// several running copies of a program log into it together.
+    /// Writes to the configured file through Serilog and to nothing else. The file is shared, so
+    /// several running copies of a program log into it together; the shared sink makes no folder,
+    /// so the folder is made here.
     /// </summary>
     class FileLogger : ILogger
     {
@@ -70,6 +71,7 @@ namespace Lleap.Common.Logger
         public FileLogger(Models.Configuration config)
         {
             this.Config = config;
+            Directory.CreateDirectory(Path.GetDirectoryName(config.CompleteLoggingFilePath));
             this.logger = new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.File(config.CompleteLoggingFilePath, shared: true).CreateLogger();
         }
 
@@ -112,7 +114,7 @@ namespace Lleap.Common.Configs
     {
         public string LogFolder
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Logs"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Logs"); }
         }
     }
 }
