@@ -300,7 +300,7 @@ namespace ObbeNor
             if (e == NetworkStateEnum.NETWORK_STATE_DISCONNECTED) return Localization.Translate("Interface is UP but not connected.");
             if (e == NetworkStateEnum.NETWORK_STATE_PREPARE) return Localization.Translate("Interface preparing for use (WPA).");
             if (e == NetworkStateEnum.NETWORK_STATE_CONFIG) return Localization.Translate("Interface is being configured.");
-            if (e == NetworkStateEnum.NETWORK_STATE_AUTHENTICATING) return Localization.Translate("Interface is being configured.");
+            if (e == NetworkStateEnum.NETWORK_STATE_AUTHENTICATING) return Localization.Translate("Interface is being authenticated.");
             if (e == NetworkStateEnum.NETWORK_STATE_NEED_AUTH) return Localization.Translate("Access Point requires password or wrong password used.");
             if (e == NetworkStateEnum.NETWORK_STATE_COMPLETED) return Localization.Translate("Interface has completed the connection, need to get IP.");
             if (e == NetworkStateEnum.NETWORK_STATE_IP_CONFIG) return Localization.Translate("Configuration of IP started, set before actual during dhcp request etc.");

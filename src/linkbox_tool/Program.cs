@@ -44,11 +44,11 @@ namespace linkbox_tool
                         var pids = Process.GetProcessesByName("linkbox-tool");
                         foreach(var pid in pids)
                         {
-                            if (pid.Id != currentPid && Array.IndexOf(System.IO.File.ReadAllText("/proc/" + pid.Id + "/cmdline").Split('\0'), ip) > 0)
+                            if (pid.Id != currentPid)
                             {
-                                // A process may exit or deny access between listing and killing;
-                                // such failures are ignored so the run continues.
-                                try { pid.Kill(); } catch { }
+                                // A process may exit or deny access between listing and reading or
+                                // killing; such failures are ignored so the run continues.
+                                try { if (Array.IndexOf(System.IO.File.ReadAllText("/proc/" + pid.Id + "/cmdline").Split('\0'), ip) > 0) pid.Kill(); } catch { }
                             }
                         }
                     }
