@@ -41,14 +41,14 @@ namespace linkbox_tool
                     if (args[i].StartsWith("/kill", StringComparison.InvariantCultureIgnoreCase))
                     {
                         var currentPid = Process.GetCurrentProcess().Id;
-                        var pids = Process.GetProcessesByName("linkbox-tool");
-                        foreach(var pid in pids)
+                        var processes = Process.GetProcessesByName("linkbox-tool");
+                        foreach(var process in processes)
                         {
-                            if (pid.Id != currentPid)
+                            if (process.Id != currentPid)
                             {
                                 // A process may exit or deny access between listing and reading or
                                 // killing; such failures are ignored so the run continues.
-                                try { if (Array.IndexOf(System.IO.File.ReadAllText("/proc/" + pid.Id + "/cmdline").Split('\0'), ip) > 0) pid.Kill(); } catch { }
+                                try { if (Array.IndexOf(System.IO.File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0'), ip) > 0) process.Kill(); } catch { }
                             }
                         }
                     }
