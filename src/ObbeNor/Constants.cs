@@ -3,7 +3,7 @@ namespace ObbeNor
     public class Constants
     {
         /// <summary>
-        /// Property returns a new string per read; the same literal every time.
+        /// The program's name.
         /// </summary>
         public static string InstallationProgramName
         {
